@@ -47,9 +47,7 @@ namespace Installer.InstallTools
                 return string.Empty;
             }
 
-            // A string whose first character is '\0' is returned untouched, because the test is <=
-            // 0 rather than < 0.
-            if(value.IndexOf('\0') <= 0)
+            if(value.IndexOf('\0') < 0)
             {
                 return value;
             }

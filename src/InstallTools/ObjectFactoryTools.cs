@@ -98,9 +98,7 @@ namespace Installer.InstallTools
                     return false;
                 }
 
-                // Result is negated, so a stored true is treated as failure and a stored false as
-                // success.
-                bool returnSuccess = !(bool) applicationDomain.GetData(ResultParameterName);
+                bool returnSuccess = (bool) applicationDomain.GetData(ResultParameterName);
                 
                 if (!returnSuccess)
                 {
