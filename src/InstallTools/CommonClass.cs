@@ -23,12 +23,13 @@ namespace Installer.InstallTools
             get
             {
                 // Open registry and check if the OS is 64 bit or 32 bit
-                RegistryKey regkey
-                    = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager\Environment");
-
-                // Any value other than "x86" counts as 64-bit; a missing key or value throws a
-                // NullReferenceException.
-                return ((string) regkey.GetValue("PROCESSOR_ARCHITECTURE")).Equals("x86") == false;
+                using (RegistryKey regkey
+                    = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager\Environment"))
+                {
+                    // Any value other than "x86" counts as 64-bit; a missing key or value throws a
+                    // NullReferenceException.
+                    return ((string) regkey.GetValue("PROCESSOR_ARCHITECTURE")).Equals("x86") == false;
+                }
             }
         }
 
@@ -71,8 +72,8 @@ namespace Installer.InstallTools
             
             string strRet = inputFormatString;
 
-            // Only the first kind found, checked in the order \r, \n, \t, is converted, so
-            // "a\r\nb" gets a real CR but keeps the literal \n.
+            // The kinds are converted in the order \r, \n, \t, each branch passing its result on
+            // for the kinds after it, so "a\r\nb" gets a real CR and LF.
             if(strRet.Contains(@"\r"))
             {
                 //means there is a return in the format string
@@ -88,7 +89,7 @@ namespace Installer.InstallTools
 
                 // The loop appends one separator too many, and this removes it, so "a\rb" splits
                 // into ["a","b"] and gives "a" + CR + "b".
-                return rejoinedString.Substring(0, rejoinedString.Length - 1);
+                return ReplaceNewlineReturnInFormatString(rejoinedString.Substring(0, rejoinedString.Length - 1));
             }
             else
             {
@@ -105,7 +106,7 @@ namespace Installer.InstallTools
                         rejoinedString += '\n';
                     }
 
-                    return rejoinedString.Substring( 0, rejoinedString.Length-1 );
+                    return ReplaceNewlineReturnInFormatString(rejoinedString.Substring( 0, rejoinedString.Length-1 ));
                 }
                 else
                 {

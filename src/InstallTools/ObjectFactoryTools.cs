@@ -62,6 +62,7 @@ namespace Installer.InstallTools
                 return false;
             }
 
+            AppDomain applicationDomain = null;
             try
             {
                 /* -- create an app domain with Framework using the ObjectFactoryWrapper app.config, initialize the variables used by ObjectFactory Wrapper, 
@@ -71,7 +72,7 @@ namespace Installer.InstallTools
 
                 // The new domain reuses the current domain's evidence, and its ApplicationBase is
                 // the target directory, so Framework is loaded from that folder.
-                AppDomain applicationDomain = AppDomain.CreateDomain(ApplicationName, AppDomain.CurrentDomain.Evidence, applicationDomainSetup);
+                applicationDomain = AppDomain.CreateDomain(ApplicationName, AppDomain.CurrentDomain.Evidence, applicationDomainSetup);
 
                 if (applicationDomain == null)
                 {
@@ -120,6 +121,14 @@ namespace Installer.InstallTools
             catch (Exception e)
             {
                 GlobalLog.LogError(e, "ObjectFactoryTools.GenerateObjectFactoryConfiguration encountered an error.");
+            }
+            finally
+            {
+                // Unloading releases Framework and the other assemblies loaded from the target folder.
+                if (applicationDomain != null)
+                {
+                    AppDomain.Unload(applicationDomain);
+                }
             }
             
             // Every caught exception is logged and ends here as false, and nothing is rethrown to

@@ -197,7 +197,10 @@ namespace Installer.InstallerUtil
         {
             // Removes attributes as well as entries, and the file keeps its old contents until the
             // next entry is written.
-            XInstLogStripped.RemoveAll();
+            lock (typeof(GlobalLog))
+            {
+                XInstLogStripped.RemoveAll();
+            }
         }
 
         /// <summary>
@@ -261,7 +264,10 @@ namespace Installer.InstallerUtil
                 // An invalid XML name or an attribute already on the root throws; it is logged at
                 // Debug level and the attribute is skipped.
                 var xAttribute = new XAttribute(propertyName, propertyValue);
-                XInstLogStripped.Add(xAttribute);
+                lock (typeof(GlobalLog))
+                {
+                    XInstLogStripped.Add(xAttribute);
+                }
             }
             catch (Exception ex)
             {
@@ -370,9 +376,8 @@ namespace Installer.InstallerUtil
         /// </summary>
         private static void _Log(LogLevel level, Exception ex, string format, params object[] args)
         {
-            // Masking runs on the formatted text only, before the exception is appended, so a
-            // registered secret inside an exception message or stack trace is written unmasked.
-            string messageToLog = MaskString(string.Format(format, args));
+            // Registered secrets are masked in GetLogXml, after the exception is appended.
+            string messageToLog = string.Format(format, args);
             if (ex != null)
             {
                 if (ex.InnerException == null)
@@ -408,8 +413,9 @@ namespace Installer.InstallerUtil
 
             StringBuilder sb = new StringBuilder();
             // Characters that XML 1.0 forbids, such as most control characters, are dropped
-            // instead of escaped.
-            foreach (char i in input.Where(XmlConvert.IsXmlChar))
+            // instead of escaped; both halves of a surrogate pair are kept.
+            foreach (char i in input.Where((c, index) => XmlConvert.IsXmlChar(c) || char.IsSurrogatePair(input, index)
+                                                         || index > 0 && char.IsSurrogatePair(input, index - 1)))
             {
                 sb.Append(i);
             }
@@ -494,7 +500,8 @@ namespace Installer.InstallerUtil
             var xLog = new XElement("Log", new XAttribute("Sender", callerName), new XAttribute("Level", level), new XAttribute("Time", fileNameDate));
             if (msg != null)
             {
-                xLog.Add(new XAttribute("Message", msg));
+                // Every entry's message passes here, so registered secrets are masked for all overloads.
+                xLog.Add(new XAttribute("Message", MaskString(msg)));
             }
 
             if (xAttach != null)
@@ -660,15 +667,14 @@ namespace Installer.InstallerUtil
             // Mask out sensitive data
             StripSensitiveContent(strippedXLog);
 
-            XInstLogStripped.Add(strippedXLog);
-
             try
             {
                 // Every call rewrites the whole in-memory log to the file, so the file always
                 // holds all entries kept since the last ClearLog; the lock stops two writers from
-                // opening the same file at once.
+                // opening the same file at once, and the log from changing while it is written.
                 lock (typeof(GlobalLog))
                 {
+                    XInstLogStripped.Add(strippedXLog);
                     using (XmlWriter writer = XmlWriter.Create(LogFileName, WriterSettings))
                     {
                         XInstLogStripped.WriteTo(writer);

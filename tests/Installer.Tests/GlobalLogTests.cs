@@ -56,11 +56,15 @@ namespace Installer.Tests
         {
             GlobalLog.AddStringToMask("Tr0ub4dor");
             GlobalLog.LogInfo("connecting with {0}", "Tr0ub4dor");
+            GlobalLog.LogError(new InvalidOperationException("refused Tr0ub4dor"), "login failed");
+            GlobalLog.LegacySetupLog("setup with Tr0ub4dor", false);
             GlobalLog.Log(GlobalLog.LogLevel.Info, "database section",
                           new XElement("Database", new XAttribute("Pwd", "abc"), new XElement("Password", "hunter2"),
                                        new XElement("Connection", "Server=db01;Password=xyz"), new XElement("Server", "db01")));
 
             Assert.Equal("connecting with ****", (string) LogEntry("connecting with").Attribute("Message"));
+            Assert.DoesNotContain("Tr0ub4dor", (string) LogEntry("login failed").Attribute("Message"));
+            Assert.Equal("setup with ****", (string) LogEntry("setup with").Attribute("Message"));
             XElement database = LogEntry("database section").Element("Database");
             Assert.Equal("*****", (string) database.Attribute("Pwd"));
             Assert.Equal("*****", database.Element("Password").Value);
