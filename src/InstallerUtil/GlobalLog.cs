@@ -414,10 +414,10 @@ namespace Installer.InstallerUtil
             StringBuilder sb = new StringBuilder();
             // Characters that XML 1.0 forbids, such as most control characters, are dropped
             // instead of escaped; both halves of a surrogate pair are kept.
-            foreach (char i in input.Where((c, index) => XmlConvert.IsXmlChar(c) || char.IsSurrogatePair(input, index)
-                                                         || index > 0 && char.IsSurrogatePair(input, index - 1)))
+            foreach (char character in input.Where((c, index) => XmlConvert.IsXmlChar(c) || char.IsSurrogatePair(input, index)
+                                                                 || index > 0 && char.IsSurrogatePair(input, index - 1)))
             {
-                sb.Append(i);
+                sb.Append(character);
             }
 
             return sb.ToString();
@@ -494,10 +494,10 @@ namespace Installer.InstallerUtil
         /// <param name="xAttach"></param>
         private static XElement GetLogXml(string callerName, LogLevel level, string msg, XElement xAttach)
         {
-            string fileNameDate = DateTime.Now.ToString(LOG_DATE_FORMAT);
+            string logDate = DateTime.Now.ToString(LOG_DATE_FORMAT);
             // Level is written as the enum name, which FireLogEvent compares against to filter
             // Debug and Msi entries.
-            var xLog = new XElement("Log", new XAttribute("Sender", callerName), new XAttribute("Level", level), new XAttribute("Time", fileNameDate));
+            var xLog = new XElement("Log", new XAttribute("Sender", callerName), new XAttribute("Level", level), new XAttribute("Time", logDate));
             if (msg != null)
             {
                 // Every entry's message passes here, so registered secrets are masked for all overloads.
