@@ -45,7 +45,7 @@ namespace Installer.InstallerUtil
         /// <summary>
         /// The Log will be stored in the temp folder
         /// </summary>
-        private static readonly XElement XInstLogStripped = new XElement(new XElement("InstLog"));
+        private static readonly XElement XInstLogStripped = new XElement("InstLog");
         private static readonly XmlWriterSettings WriterSettings = new XmlWriterSettings
         {
             Indent = true,
@@ -213,8 +213,7 @@ namespace Installer.InstallerUtil
                 if (_logFileName == null)
                 {
                     // The file name uses local time taken the first time it is read.
-                    DateTimeOffset now = DateTime.Now;
-                    string fileNameDate = now.ToString(FILENAME_DATE_FORMAT);
+                    string fileNameDate = DateTime.Now.ToString(FILENAME_DATE_FORMAT);
                     string directoryName = Path.GetTempPath();
                     // The template and date are joined with an underscore, so the default template
                     // already ending in one yields a double underscore.
@@ -386,14 +385,8 @@ namespace Installer.InstallerUtil
                 }
                 else
                 {
-                    messageToLog =
-                        string.Format("{0} - Problem details: {1}, extra details: {2}\n{3}", new object[]
-                        {
-                            messageToLog,
-                            ex.Message,
-                            ex.InnerException,
-                            ex
-                        });
+                    messageToLog = string.Format("{0} - Problem details: {1}, extra details: {2}\n{3}",
+                                                 messageToLog, ex.Message, ex.InnerException, ex);
                 }
             }
 
